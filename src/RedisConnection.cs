@@ -557,7 +557,7 @@ namespace Hangfire.Pro.Redis
 		{
 			if (key == null) throw new ArgumentNullException(nameof(key));
 			// A missing or non-numeric value reads as zero.
-			return !long.TryParse(Database.StringGet(key, GetDefaultFlags()), out long result) ? 0 : result;
+			return !long.TryParse((string)Database.StringGet(key, GetDefaultFlags()), out long result) ? 0 : result;
 		}
 
 		public override TimeSpan GetHashTtl(string key) => GetTimeToLive(key);
@@ -772,7 +772,7 @@ redis.call('del', prefix..'server:'..server, prefix..'server:'..server..':queues
 				{
 					_distributedLock = new RedisDistributedLock(
 						connection.DatabaseFactory, connection.SubscriberFactory, connection._isActiveFunc, connection.Options, resource,
-						locker: connection.ConnectionId,
+						lockToken: connection.ConnectionId,
 						channelPrefix: connection.ConfigurationOptions.ChannelPrefix,
 						timeout: timeout);
 					

@@ -42,6 +42,8 @@ namespace Hangfire.Pro.Redis
             get { return _committed; }
         }
 
+        protected virtual int MaxJobsToCheck => int.MaxValue;
+
         /// <summary>
         /// Covers a transaction that is disposed without Commit. Commit also disposes every lock,
         /// so this may run a second time on the same locks.
@@ -67,7 +69,7 @@ namespace Hangfire.Pro.Redis
             var jobsMissing = new HashSet<string>(_jobsRequired);
             jobsMissing.ExceptWith(_jobsCreated);
 
-            foreach (var jobId in jobsMissing)
+            foreach (var jobId in jobsMissing.Take(MaxJobsToCheck))
             {
                 transaction.AddCondition(Condition.HashExists("job:" + jobId, "Type"));
             }

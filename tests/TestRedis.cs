@@ -1,0 +1,26 @@
+using System;
+using Hangfire.Common;
+
+namespace Hangfire.Pro.Redis.Tests
+{
+    /// <summary>
+    /// Storages on the Redis server that REDIS_CONFIGURATION names (localhost when unset), each
+    /// with a key prefix of its own, and a job method to store.
+    /// </summary>
+    internal static class TestRedis
+    {
+        public static string Configuration => Environment.GetEnvironmentVariable("REDIS_CONFIGURATION") ?? "localhost";
+
+        public static RedisStorage CreateStorage(RedisStorageOptions options = null)
+        {
+            options ??= new RedisStorageOptions();
+            options.Prefix = $"{{test:{Guid.NewGuid():N}}}:";
+            return new RedisStorage(Configuration, options);
+        }
+
+        public static Job CreateJob(int number = 1, string text = "x") =>
+            new Job(typeof(TestRedis), typeof(TestRedis).GetMethod(nameof(Format)), [number, text], "default");
+
+        public static string Format(int number, string text) => text + number;
+    }
+}
