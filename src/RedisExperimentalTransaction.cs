@@ -231,7 +231,7 @@ return resp";
             // A new id is generated on the client, so the job hash does not exist yet and this id
             // is kept out of the existence checks.
             var jobId = Guid.NewGuid().ToString();
-            var entries = RedisConnection.GetJobEntries(job, parameters, DateTime.UtcNow);
+            var entries = RedisConnection.GetJobEntries(job, parameters, createdAt);
             var hmsetArgs = new string[2 + entries.Length * 2];
             {
                 var k = 0;
