@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using Hangfire.Common;
+using Hangfire.Storage;
 
 namespace Hangfire.Pro.Redis.Tests
 {
@@ -11,15 +13,20 @@ namespace Hangfire.Pro.Redis.Tests
     {
         public static string Configuration => Environment.GetEnvironmentVariable("REDIS_CONFIGURATION") ?? "localhost";
 
-        public static RedisStorage CreateStorage(RedisStorageOptions options = null)
+        public static RedisStorageOptions Options(RedisStorageOptions options = null)
         {
             options ??= new RedisStorageOptions();
             options.Prefix = $"{{test:{Guid.NewGuid():N}}}:";
-            return new RedisStorage(Configuration, options);
+            return options;
         }
+
+        public static RedisStorage CreateStorage(RedisStorageOptions options = null) => new RedisStorage(Configuration, Options(options));
 
         public static Job CreateJob(int number = 1, string text = "x") =>
             new Job(typeof(TestRedis), typeof(TestRedis).GetMethod(nameof(Format)), [number, text], "default");
+
+        public static string CreateJobId(IStorageConnection connection) =>
+            connection.CreateExpiredJob(CreateJob(), new Dictionary<string, string>(), DateTime.UtcNow, TimeSpan.FromHours(1));
 
         public static string Format(int number, string text) => text + number;
     }
