@@ -1,29 +1,19 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Hangfire.Storage;
 using Xunit;
 
 namespace Hangfire.Pro.Redis.Tests
 {
     public class FetchTests
     {
-        private static string Enqueue(IStorageConnection connection, string queue)
-        {
-            var jobId = TestRedis.CreateJobId(connection);
-            using var transaction = connection.CreateWriteTransaction();
-            transaction.AddToQueue(queue, jobId);
-            transaction.Commit();
-            return jobId;
-        }
-
         [Fact]
         public void FetchedJobIsRemovedRequeuedOrRequeuedWhenDisposedUntouched()
         {
             using var storage = TestRedis.CreateStorage();
             using var connection = storage.GetConnection();
             var monitoring = storage.GetMonitoringApi();
-            var jobId = Enqueue(connection, "q");
+            var jobId = TestRedis.Enqueue(connection, "q");
 
             var fetched = connection.FetchNextJob(["q"], CancellationToken.None);
             Assert.Equal((jobId, "q"), (fetched.JobId, fetched.Queue));
@@ -47,8 +37,8 @@ namespace Hangfire.Pro.Redis.Tests
         {
             using var storage = TestRedis.CreateStorage();
             using var connection = storage.GetConnection();
-            var low = Enqueue(connection, "low");
-            var high = Enqueue(connection, "high");
+            var low = TestRedis.Enqueue(connection, "low");
+            var high = TestRedis.Enqueue(connection, "high");
 
             Assert.Equal(high, connection.FetchNextJob(["high", "low"], CancellationToken.None).JobId);
             Assert.Equal(low, connection.FetchNextJob(["high", "low"], CancellationToken.None).JobId);
@@ -65,7 +55,7 @@ namespace Hangfire.Pro.Redis.Tests
             var fetch = Task.Run(() => connection.FetchNextJob(["first", "second"], timeout.Token));
             await Task.Delay(1000);
             Assert.False(fetch.IsCompleted);
-            var jobId = Enqueue(other, "second");
+            var jobId = TestRedis.Enqueue(other, "second");
 
             var fetched = await fetch.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal((jobId, "second"), (fetched.JobId, fetched.Queue));

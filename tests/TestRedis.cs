@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Hangfire.Common;
+using Hangfire.States;
 using Hangfire.Storage;
 
 namespace Hangfire.Pro.Redis.Tests
@@ -27,6 +28,16 @@ namespace Hangfire.Pro.Redis.Tests
 
         public static string CreateJobId(IStorageConnection connection) =>
             connection.CreateExpiredJob(CreateJob(), new Dictionary<string, string>(), DateTime.UtcNow, TimeSpan.FromHours(1));
+
+        public static string Enqueue(IStorageConnection connection, string queue, IState state = null, string jobId = null)
+        {
+            jobId ??= CreateJobId(connection);
+            using var transaction = connection.CreateWriteTransaction();
+            if (state != null) transaction.SetJobState(jobId, state);
+            transaction.AddToQueue(queue, jobId);
+            transaction.Commit();
+            return jobId;
+        }
 
         public static string Format(int number, string text) => text + number;
     }

@@ -4,23 +4,12 @@ using System.Linq;
 using System.Threading;
 using Hangfire.Common;
 using Hangfire.States;
-using Hangfire.Storage;
 using Xunit;
 
 namespace Hangfire.Pro.Redis.Tests
 {
     public class WatcherTests
     {
-        private static string Enqueue(IStorageConnection connection, string queue, IState state = null, string jobId = null)
-        {
-            jobId ??= TestRedis.CreateJobId(connection);
-            using var transaction = connection.CreateWriteTransaction();
-            if (state != null) transaction.SetJobState(jobId, state);
-            transaction.AddToQueue(queue, jobId);
-            transaction.Commit();
-            return jobId;
-        }
-
         private static CancellationToken Cancelled => new CancellationToken(true);
 
         [Theory]
@@ -36,7 +25,7 @@ namespace Hangfire.Pro.Redis.Tests
             // Each job is fetched and left so, as by a worker that stopped.
             string Fetched(IState state)
             {
-                var jobId = Enqueue(connection, "q", state);
+                var jobId = TestRedis.Enqueue(connection, "q", state);
                 connection.FetchNextJob(["q"], CancellationToken.None);
                 return jobId;
             }
@@ -64,11 +53,11 @@ namespace Hangfire.Pro.Redis.Tests
             using var storage = TestRedis.CreateStorage();
             using var connection = storage.GetConnection();
             var watcher = storage.GetComponents().OfType<QueuesWatcher>().Single();
-            Enqueue(connection, "live");
-            Enqueue(connection, "fetched");
+            TestRedis.Enqueue(connection, "live");
+            TestRedis.Enqueue(connection, "fetched");
             connection.FetchNextJob(["fetched"], CancellationToken.None);
-            Enqueue(connection, "expired", jobId: "expired-job");
-            Enqueue(connection, "empty");
+            TestRedis.Enqueue(connection, "expired", jobId: "expired-job");
+            TestRedis.Enqueue(connection, "empty");
             connection.FetchNextJob(["empty"], CancellationToken.None).RemoveFromQueue();
 
             watcher.Execute(Cancelled);
