@@ -13,9 +13,9 @@ namespace Hangfire.Common
     /// </summary>
     public class Job(Type type, MethodInfo method, object[] args, string queue = null)
     {
-        public Type Type { get; } = type ?? throw new ArgumentNullException(nameof(type));
-        public MethodInfo Method { get; } = method ?? throw new ArgumentNullException(nameof(method));
-        public object[] Args { get; } = args ?? throw new ArgumentNullException(nameof(args));
+        public Type Type { get; } = type;
+        public MethodInfo Method { get; } = method;
+        public object[] Args { get; } = args;
         public string Queue { get; } = queue;
     }
 
