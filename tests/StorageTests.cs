@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -14,8 +15,14 @@ namespace Hangfire.Pro.Redis.Tests
         public void RegisteredStorageConnectsReportsAndStops()
         {
             var configuration = new GlobalConfiguration();
-            var storage = configuration.UseRedisStorage(TestRedis.Configuration, TestRedis.Options(new RedisStorageOptions { Database = 2 })).Entry;
+            var storage = configuration.UseRedisStorage(TestRedis.Configuration, TestRedis.Options(new RedisStorageOptions { Database = 2, MultiplexerPoolSize = 2 })).Entry;
+            var pool = new HashSet<IConnectionMultiplexer>();
+            for (var watch = Stopwatch.StartNew(); pool.Count < 2 && watch.Elapsed < TimeSpan.FromSeconds(10); Thread.Sleep(50))
+            {
+                pool.Add(((RedisConnection)storage.GetConnection()).DatabaseFactory().Multiplexer);
+            }
 
+            Assert.Equal(2, pool.Count);
             Assert.Same(storage, configuration.Storage);
             Assert.Matches(@"^redis://[^/]+:\d+/2$", storage.ToString());
             Assert.True(storage.LinearizableReads);
