@@ -49,13 +49,13 @@ namespace Hangfire
 
         public IGlobalConfiguration<T> UseStorage<T>(T storage) where T : JobStorage
         {
-            Storage = storage ?? throw new ArgumentNullException(nameof(storage));
+            Storage = storage;
             return new Registered<T>(this, storage);
         }
 
         public IGlobalConfiguration UseDashboardMetric(DashboardMetric metric)
         {
-            Metrics.Add(metric ?? throw new ArgumentNullException(nameof(metric)));
+            Metrics.Add(metric);
             return this;
         }
 
