@@ -380,6 +380,7 @@ namespace Hangfire.Pro.Redis
 									backOffIndex = 0;
 								}
 								_logger.Info($"Connection to Redis server(s) '{GetConnectedEndpoints(multiplexer)}' was successfully established.");
+								Volatile.Write(ref _reconnectReason, null);
 
 								// The list is replaced rather than changed in place, so readers in
 								// GetMultiplexer that already took the old list through the
