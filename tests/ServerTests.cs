@@ -16,16 +16,16 @@ namespace Hangfire.Pro.Redis.Tests
             using var connection = storage.GetConnection();
             var monitoring = storage.GetMonitoringApi();
 
-            connection.AnnounceServer("server-1", new ServerContext { WorkerCount = 4, Queues = ["a", "b"] });
+            connection.AnnounceServer("heartbeat-server", new ServerContext { WorkerCount = 4, Queues = ["a", "b"] });
             var announced = monitoring.Servers().Single();
-            connection.Heartbeat("server-1");
+            connection.Heartbeat("heartbeat-server");
             var server = monitoring.Servers().Single();
 
-            Assert.Equal(("server-1", 4), (server.Name, server.WorkersCount));
+            Assert.Equal(("heartbeat-server", 4), (server.Name, server.WorkersCount));
             Assert.Equal(["a", "b"], server.Queues);
             Assert.Equal(announced.StartedAt, server.StartedAt);
             Assert.True(server.Heartbeat >= announced.Heartbeat);
-            connection.RemoveServer("server-1");
+            connection.RemoveServer("heartbeat-server");
             Assert.Empty(monitoring.Servers());
             Assert.InRange(connection.GetUtcDateTime(), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
         }
