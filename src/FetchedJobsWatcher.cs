@@ -151,12 +151,11 @@ namespace Hangfire.Pro.Redis
                         }
                         else
                         {
-                            var nowThreshold = now;
                             var start = JobHelper.DeserializeDateTime(checkedAt);
 
                             // Waits one minute past the Checked stamp before treating the job as
                             // orphaned by its server.
-                            if (nowThreshold <= start.Add(ProcessingStateTransitionTimeout))
+                            if (now <= start.Add(ProcessingStateTransitionTimeout))
                             {
                                 continue;
                             }
@@ -177,13 +176,12 @@ namespace Hangfire.Pro.Redis
                         }
                         else
                         {
-                            var nowThreshold = now;
                             var start = JobHelper.DeserializeDateTime(checkedAt);
 
                             // Final-state jobs are removed only after InvisibilityTimeout past the
                             // first sighting; with the 5 minute default, a job stamped at 12:00
                             // goes after 12:05.
-                            if (nowThreshold <= start.Add(_options.InvisibilityTimeout))
+                            if (now <= start.Add(_options.InvisibilityTimeout))
                             {
                                 continue;
                             }
@@ -206,10 +204,9 @@ namespace Hangfire.Pro.Redis
                         }
                         else
                         {
-                            var nowThreshold = now;
                             var start = JobHelper.DeserializeDateTime(checkedAt);
 
-                            if (nowThreshold <= start.Add(_options.InvisibilityTimeout))
+                            if (now <= start.Add(_options.InvisibilityTimeout))
                             {
                                 continue;
                             }
