@@ -132,12 +132,12 @@ return detected";
 
                             // A code the script does not produce falls back to a generic reason
                             // rather than throwing.
-                            var message_ = RequeueReasons.TryGetValue(code, out var msg)
+                            var reason = RequeueReasons.TryGetValue(code, out var msg)
                                 ? msg
                                 : "Unknown reason";
                             _logger.Warn(code >= 0
-                                ? $"Background job '{jobId}' re-queued to the queue '{queue}': {message_}"
-                                : $"Background job '{jobId}' evicted from the queue '{queue}': {message_}");
+                                ? $"Background job '{jobId}' re-queued to the queue '{queue}': {reason}"
+                                : $"Background job '{jobId}' evicted from the queue '{queue}': {reason}");
                         }
 
                         if (redisResults.Length == 0)
