@@ -60,7 +60,7 @@ end";
 
 		public RedisDistributedLock(
 			[NotNull] Func<IDatabase> databaseFactory,
-			[NotNull] Func<ISubscriber> subscriverFactory,
+			[NotNull] Func<ISubscriber> subscriberFactory,
 			[NotNull] Func<IConnectionMultiplexer, bool> isActiveFunc,
 			[NotNull] RedisStorageOptions options,
 			[NotNull] string resource,
@@ -69,7 +69,7 @@ end";
 			TimeSpan timeout)
 		{
 			_databaseFactory = databaseFactory ?? throw new ArgumentNullException(nameof(databaseFactory));
-			_subscriberFactory = subscriverFactory ?? throw new ArgumentNullException(nameof(subscriverFactory));
+			_subscriberFactory = subscriberFactory ?? throw new ArgumentNullException(nameof(subscriberFactory));
 			_isActiveFunc = isActiveFunc ?? throw new ArgumentNullException(nameof(isActiveFunc));
 			_options = options ?? throw new ArgumentNullException(nameof(options));
 			_resource = resource ?? throw new ArgumentNullException(nameof(resource));
@@ -311,8 +311,7 @@ end";
 		private bool TryAcquireLock()
 		{
 			var database = _databaseFactory();
-			var isAcquired = database.LockTake(_resource, _lockToken, SlidingLockExpiry, RedisStorage.GetDefaultFlags(_options));
-			return isAcquired;
+			return database.LockTake(_resource, _lockToken, SlidingLockExpiry, RedisStorage.GetDefaultFlags(_options));
 		}
 
 		internal void TryExtendLock(Int32 seconds)
