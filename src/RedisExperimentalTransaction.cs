@@ -454,10 +454,10 @@ return resp";
 
             if (keyValuePairs == null) throw new ArgumentNullException(nameof(keyValuePairs));
 
-            var removedFields = RedisConnection.ExtractUpdatedAndDeletedFields(keyValuePairs, out var deletedFields, out var updatedEntries);
+            var values = RedisConnection.ExtractUpdatedAndDeletedFields(keyValuePairs, out var deletedFields, out var updatedEntries);
 
             // Nothing is queued when there are no changed fields.
-            if (removedFields.Count == 0) return;
+            if (values.Count == 0) return;
 
             if (deletedFields.Length > 0)
             {

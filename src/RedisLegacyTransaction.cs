@@ -66,10 +66,10 @@ namespace Hangfire.Pro.Redis
             // not created here get a condition. If any of them has no "Type" field, the whole
             // transaction is discarded, and no state or parameter is written to a deleted or
             // expired job.
-            var jobsMissing = new HashSet<string>(_jobsRequired);
-            jobsMissing.ExceptWith(_jobsCreated);
+            var jobsToCheck = new HashSet<string>(_jobsRequired);
+            jobsToCheck.ExceptWith(_jobsCreated);
 
-            foreach (var jobId in jobsMissing.Take(MaxJobsToCheck))
+            foreach (var jobId in jobsToCheck.Take(MaxJobsToCheck))
             {
                 transaction.AddCondition(Condition.HashExists("job:" + jobId, "Type"));
             }
