@@ -119,23 +119,21 @@ internal class RedisMonitoringApi : JobStorageMonitor
         var jobs = new Dictionary<string, string[]>();
         var states = new Dictionary<string, string[]>();
 
-        var tran = _databaseFactory().CreatePipeline();
+        var pipeline = _databaseFactory().CreatePipeline();
 
-        foreach (var item in interimCollection)
+        foreach (var job in interimCollection)
         {
-            var job = item;
-
             // Two reads per job share one pipeline round trip. The five job fields are kept in the
             // order TryToGetJob expects.
-            tran.Add(
+            pipeline.Add(
                 x => x.HashGetAsync("job:" + job.Item1, ["Type", "Method", "ParameterTypes", "Arguments", "HX-Queue"], DefaultFlags),
                 x => jobs.Add(job.Item1, x.Result.ToStringArray()));
-            tran.Add(
+            pipeline.Add(
                 x => x.HashGetAsync("job:" + job.Item1 + ":state", ["State", "ScheduledAt", "EnqueueAt"], DefaultFlags),
                 x => states.Add(job.Item1, x.Result.ToStringArray()));
         }
 
-        tran.Execute();
+        pipeline.Execute();
 
         // Now load them all
         return new JobList<ScheduledJobDto>(interimCollection.Select(job =>
@@ -175,20 +173,19 @@ internal class RedisMonitoringApi : JobStorageMonitor
         var details = new Dictionary<string, string[]>();
         var queueDetails = new Dictionary<string, string[]>();
 
-        var tran = _databaseFactory().CreatePipeline();
+        var pipeline = _databaseFactory().CreatePipeline();
 
-        foreach (var item in serverIds)
+        foreach (var name in serverIds)
         {
-            var name = item;
-            tran.Add(
+            pipeline.Add(
                 x => x.HashGetAsync($"server:{name}", ["WorkerCount", "StartedAt", "Heartbeat"], DefaultFlags),
                 x => details.Add(name, x.Result.ToStringArray()));
-            tran.Add(
+            pipeline.Add(
                 x => x.ListRangeAsync($"server:{name}:queues", flags: DefaultFlags),
                 x => queueDetails.Add(name, x.Result.ToStringArray()));
         }
 
-        tran.Execute();
+        pipeline.Execute();
 
         return serverIds.Select(x => new ServerDto
         {
@@ -296,28 +293,26 @@ internal class RedisMonitoringApi : JobStorageMonitor
         var jobs = new Dictionary<string, string[]>();
         var states = new Dictionary<string, string[]>();
 
-        var tran = _databaseFactory().CreatePipeline();
+        var pipeline = _databaseFactory().CreatePipeline();
 
-        foreach (var item in awaitingJobIds)
+        foreach (var job in awaitingJobIds)
         {
-            var job = item;
-
-            tran.Add(
+            pipeline.Add(
                 x => x.HashGetAsync("job:" + job, ["Type", "Method", "ParameterTypes", "Arguments", "HX-Queue"], DefaultFlags),
                 x => jobs.Add(job, x.Result.ToStringArray()));
             // AwaitingStateProperties order fixes the indexes used below: 0 is ParentId, 1 is
             // Options, 2 is CreatedAt and 3 is State.
-            tran.Add(
+            pipeline.Add(
                 x => x.HashGetAsync("job:" + job + ":state", AwaitingStateProperties, DefaultFlags),
                 x => states.Add(job, x.Result.ToStringArray()));
         }
 
-        tran.Execute();
+        pipeline.Execute();
 
         // Parent states
         var parentJobStates = new Dictionary<string, string>();
 
-        var tran2 = _databaseFactory().CreatePipeline();
+        var parentPipeline = _databaseFactory().CreatePipeline();
 
         // Parents shared by several children are fetched once. Empty parent ids are skipped.
         foreach (var parentId in states.Values
@@ -329,10 +324,10 @@ internal class RedisMonitoringApi : JobStorageMonitor
                 continue;
             }
 
-            tran2.Add(x => x.HashGetAsync("job:" + parentId, "State"), x => parentJobStates[parentId] = x.Result);
+            parentPipeline.Add(x => x.HashGetAsync("job:" + parentId, "State"), x => parentJobStates[parentId] = x.Result);
         }
 
-        tran2.Execute();
+        parentPipeline.Execute();
 
         // Then return the collection
         return new JobList<AwaitingJobDto>(awaitingJobIds.Select(jobId =>
@@ -372,21 +367,21 @@ internal class RedisMonitoringApi : JobStorageMonitor
             var length = 0L;
             var fetched = 0L;
 
-            var tran = _databaseFactory().CreatePipeline();
+            var pipeline = _databaseFactory().CreatePipeline();
 
             // Range -5..-1 takes the last five entries of the list. These are reversed below so
             // the tail element comes first.
-            tran.Add(
+            pipeline.Add(
                 x => x.ListRangeAsync("queue:" + queue, -5, -1, DefaultFlags),
                 x => firstJobIds = x.Result.ToStringArray());
-            tran.Add(
+            pipeline.Add(
                 x => x.ListLengthAsync("queue:" + queue, DefaultFlags),
                 x => length = x.Result);
-            tran.Add(
+            pipeline.Add(
                 x => x.ListLengthAsync("queue:" + queue + ":dequeued", DefaultFlags),
                 x => fetched = x.Result);
 
-            tran.Execute();
+            pipeline.Execute();
 
             var jobIdsList = new List<string>(firstJobIds.Length);
 
@@ -591,28 +586,27 @@ internal class RedisMonitoringApi : JobStorageMonitor
 
         stats.Queues = queues.Length;
 
-        var tran = _databaseFactory().CreatePipeline();
+        var pipeline = _databaseFactory().CreatePipeline();
 
-        tran.Add(x => x.SetLengthAsync("servers", DefaultFlags), x => stats.Servers = x.Result);
-        tran.Add(x => x.SortedSetLengthAsync("schedule", flags: DefaultFlags), x => stats.Scheduled = x.Result);
-        tran.Add(x => x.SortedSetLengthAsync("processing", flags: DefaultFlags), x => stats.Processing = x.Result);
+        pipeline.Add(x => x.SetLengthAsync("servers", DefaultFlags), x => stats.Servers = x.Result);
+        pipeline.Add(x => x.SortedSetLengthAsync("schedule", flags: DefaultFlags), x => stats.Scheduled = x.Result);
+        pipeline.Add(x => x.SortedSetLengthAsync("processing", flags: DefaultFlags), x => stats.Processing = x.Result);
         // A missing counter key yields null, which is read as 0. A non-numeric value makes
         // long.Parse throw.
-        tran.Add(x => x.StringGetAsync("stats:succeeded", DefaultFlags), x => stats.Succeeded = long.Parse((string)x.Result ?? "0", CultureInfo.InvariantCulture));
-        tran.Add(x => x.SortedSetLengthAsync("failed", flags: DefaultFlags), x => stats.Failed = x.Result);
-        tran.Add(x => x.StringGetAsync("stats:deleted", DefaultFlags), x => stats.Deleted = long.Parse((string)x.Result ?? "0", CultureInfo.InvariantCulture));
-        tran.Add(x => x.SortedSetLengthAsync("recurring-jobs", flags: DefaultFlags), x => stats.Recurring = x.Result);
-        tran.Add(x => x.SortedSetLengthAsync("retries", flags: DefaultFlags), x => stats.Retries = x.Result);
-        tran.Add(x => x.SortedSetLengthAsync("awaiting", flags: DefaultFlags), x => stats.Awaiting = x.Result);
+        pipeline.Add(x => x.StringGetAsync("stats:succeeded", DefaultFlags), x => stats.Succeeded = long.Parse((string)x.Result ?? "0", CultureInfo.InvariantCulture));
+        pipeline.Add(x => x.SortedSetLengthAsync("failed", flags: DefaultFlags), x => stats.Failed = x.Result);
+        pipeline.Add(x => x.StringGetAsync("stats:deleted", DefaultFlags), x => stats.Deleted = long.Parse((string)x.Result ?? "0", CultureInfo.InvariantCulture));
+        pipeline.Add(x => x.SortedSetLengthAsync("recurring-jobs", flags: DefaultFlags), x => stats.Recurring = x.Result);
+        pipeline.Add(x => x.SortedSetLengthAsync("retries", flags: DefaultFlags), x => stats.Retries = x.Result);
+        pipeline.Add(x => x.SortedSetLengthAsync("awaiting", flags: DefaultFlags), x => stats.Awaiting = x.Result);
 
-        foreach (var item in queues)
+        foreach (var queue in queues)
         {
-            var queue = item;
             // Enqueued is the sum of all queue lengths and starts from 0.
-            tran.Add(x => x.ListLengthAsync("queue:" + queue, DefaultFlags), x => stats.Enqueued += x.Result);
+            pipeline.Add(x => x.ListLengthAsync("queue:" + queue, DefaultFlags), x => stats.Enqueued += x.Result);
         }
 
-        tran.Execute();
+        pipeline.Execute();
 
         return stats;
     }
@@ -734,7 +728,7 @@ internal class RedisMonitoringApi : JobStorageMonitor
         var castedProperties = properties?.Select(x => (RedisValue)x).ToArray() ?? EmptyRedisValueArray;
         var castedStateProperties = stateProperties?.Select(x => (RedisValue)x).ToArray() ?? EmptyRedisValueArray;
 
-        var tran = _databaseFactory().CreatePipeline();
+        var pipeline = _databaseFactory().CreatePipeline();
 
         foreach (var id in jobIds)
         {
@@ -742,7 +736,7 @@ internal class RedisMonitoringApi : JobStorageMonitor
             // The selector relies on that order. Caller properties must not repeat any of those
             // five names, because Union drops duplicates and that would shift the offsets used
             // below.
-            tran.Add(
+            pipeline.Add(
                 x => x.HashGetAsync("job:" + id, castedProperties
                     .Union(new RedisValue[]
                     {
@@ -766,7 +760,7 @@ internal class RedisMonitoringApi : JobStorageMonitor
             // selectors receive a null state.
             if (castedStateProperties.Length > 0)
             {
-                tran.Add(
+                pipeline.Add(
                     x => x.HashGetAsync("job:" + id + ":state", castedStateProperties, DefaultFlags),
                     x =>
                     {
@@ -780,21 +774,21 @@ internal class RedisMonitoringApi : JobStorageMonitor
 
         // The callbacks fill jobs and states only during Execute. Nothing may read those
         // dictionaries before this line.
-        tran.Execute();
+        pipeline.Execute();
 
         // Now load them all
         return new JobList<T>(jobIds
             .Select(x => new
             {
                 JobId = x,
-                Job = jobs[x],
-                Method = TryToGetJob(jobs[x][castedProperties.Length], jobs[x][castedProperties.Length + 1], jobs[x][castedProperties.Length + 2], jobs[x][castedProperties.Length + 3], jobs[x][castedProperties.Length + 4], out var data, out var ex),
+                JobData = jobs[x],
+                Job = TryToGetJob(jobs[x][castedProperties.Length], jobs[x][castedProperties.Length + 1], jobs[x][castedProperties.Length + 2], jobs[x][castedProperties.Length + 3], jobs[x][castedProperties.Length + 4], out var data, out var ex),
                 Data = data,
                 Exception = ex,
                 State = states.TryGetValue(x, out var stateProperty) ? stateProperty : null
             })
-            .ToList().Select(x => new KeyValuePair<string, T>(x.JobId, x.Job.Any(y => y != null)
-                ? selector(x.Method, x.Data, x.Exception, x.Job, x.State)
+            .ToList().Select(x => new KeyValuePair<string, T>(x.JobId, x.JobData.Any(y => y != null)
+                ? selector(x.Job, x.Data, x.Exception, x.JobData, x.State)
                 : default)));
     }
 
