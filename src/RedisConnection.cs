@@ -1082,7 +1082,7 @@ end",
 						? 0
 						: RedisTransactionOptions.DefaultMaxJobsToCheck
 				})
-				: (RedisTransactionBase) new RedisLegacyTransaction(this);
+				: new RedisLegacyTransaction(this);
 		}
 	}
 }

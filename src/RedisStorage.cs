@@ -216,13 +216,13 @@ namespace Hangfire.Pro.Redis
 
 		public override IEnumerable<IServerComponent> GetComponents()
 		{
-			var fetchedJobsWatcher = new FetchedJobsWatcherOptions
+			var fetchedJobsWatcherOptions = new FetchedJobsWatcherOptions
 			{
 				InvisibilityTimeout = _options.InvisibilityTimeout,
 			};
 			yield return (_options.UseExperimentalTransactions || _options.UseExperimentalFaultDetector)
-				? new LuaFetchedJobsWatcher(this, fetchedJobsWatcher)
-				: (IServerComponent)new FetchedJobsWatcher(this, fetchedJobsWatcher);
+				? new LuaFetchedJobsWatcher(this, fetchedJobsWatcherOptions)
+				: new FetchedJobsWatcher(this, fetchedJobsWatcherOptions);
 
 			yield return new QueuesWatcher(this);
 		}
@@ -402,7 +402,7 @@ namespace Hangfire.Pro.Redis
 
 								try
 								{
-									var lastRoleCheckTickDiff = Environment.TickCount;
+									var lastRoleCheckTick = Environment.TickCount;
 									int waitResult;
 									while ((waitResult = WaitHandle.WaitAny(
 											new WaitHandle[] { cancellationEvent.WaitHandle, connectionEvent },
@@ -411,7 +411,7 @@ namespace Hangfire.Pro.Redis
 										// TickCount subtraction stays correct across the
 										// wraparound of the int counter, since both values wrap
 										// the same way.
-										if (Environment.TickCount - lastRoleCheckTickDiff >= PrimaryEndpointRoleCheckInterval.TotalMilliseconds)
+										if (Environment.TickCount - lastRoleCheckTick >= PrimaryEndpointRoleCheckInterval.TotalMilliseconds)
 										{
 											var masterEndpoint = GetMasterServingTargetHashSlotEndpoint(multiplexer);
 											if (masterEndpoint != null)
@@ -445,7 +445,7 @@ namespace Hangfire.Pro.Redis
 												_logger.Warn($"Primary endpoint is not available for Redis server(s) '{GetConnectedEndpoints(multiplexer)}', role check wasn't performed");
 											}
 
-											lastRoleCheckTickDiff = Environment.TickCount;
+											lastRoleCheckTick = Environment.TickCount;
 										}
 									}
 
